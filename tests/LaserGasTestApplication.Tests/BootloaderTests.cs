@@ -32,15 +32,5 @@ namespace LaserGasTestApplication.Tests
             Assert.Equal(1, completions);
             Assert.Equal(new byte[] { 0x00, 0x10, 0xAB, 0xEE }, uart.Sent(0xB1).Skip(1).Select(d => d[1]));
         }
-
-        [Fact]
-        public void ReadFWRefusesAMissingOrMalformedFile()
-        {
-            string file = Path.GetTempFileName();
-            File.WriteAllText(file, "F000 1000\nXYZ\n");
-            Bootloader bootloader = new Bootloader(null);
-            Assert.False(bootloader.ReadFW(file + ".missing"));
-            Assert.False(bootloader.ReadFW(file));
-        }
     }
 }

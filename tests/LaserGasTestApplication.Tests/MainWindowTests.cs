@@ -26,10 +26,11 @@ namespace LaserGasTestApplication.Tests
             };
         }
 
-        static frmMain ReadRecords(FakeUart uart)
+        static frmMain ReadRecords(FakeUart uart, decimal leakageCoeff = 1)
         {
             uart.Answer = FakeUart.Device(Records());
             frmMain form = Ui.Open(uart);
+            Ui.Find<NumericUpDown>(form, "nudLeakageCoeff").Value = leakageCoeff;
             Ui.Find<Button>(form, "btnReadRecords").PerformClick();
             DataGridView grid = Ui.Find<DataGridView>(form, "tblRecords");
             Ui.WaitFor(() => Enumerable.Range(0, 8).All(c => grid[c, 17].Value != null && grid[c, 1].Value != null));
@@ -56,12 +57,7 @@ namespace LaserGasTestApplication.Tests
             Ui.Run(() =>
             {
                 FakeUart uart = new FakeUart();
-                uart.Answer = FakeUart.Device(Records());
-                frmMain form = Ui.Open(uart);
-                Ui.Find<NumericUpDown>(form, "nudLeakageCoeff").Value = 2;
-                Ui.Find<Button>(form, "btnReadRecords").PerformClick();
-                DataGridView grid = Ui.Find<DataGridView>(form, "tblRecords");
-                Ui.WaitFor(() => grid[1, 18].Value != null);
+                DataGridView grid = Ui.Find<DataGridView>(ReadRecords(uart, 2), "tblRecords");
 
                 Assert.Equal(Enumerable.Range(0, 16), uart.Sent(0xC4).Select(d => { Assert.Equal(new byte[] { 0, 0 }, d.Take(2)); return (int)d[2]; }));
                 Assert.Equal("Record #1", grid[0, 1].Value);
@@ -205,14 +201,16 @@ namespace LaserGasTestApplication.Tests
             Ui.Run(() =>
             {
                 string file = Path.Combine(TempDir(), "fw.txt");
-                File.WriteAllText(file, "F000\nnot hex\n");
+                File.WriteAllText(file, "F000 1000\nnot hex\n");
                 FakeUart uart = new FakeUart();
                 frmMain form = Ui.Open(uart);
-                bool messageShown = false;
-                Ui.WhenDialog("OK", d => messageShown = true);
-                form.LoadFirmware(Bootloader.Target.Mb, file);
-
-                Assert.True(messageShown);
+                foreach (string path in new[] { file, file + ".missing" })
+                {
+                    bool messageShown = false;
+                    Ui.WhenDialog("OK", d => messageShown = true);
+                    form.LoadFirmware(Bootloader.Target.Mb, path);
+                    Assert.True(messageShown);
+                }
                 Assert.Empty(uart.Sent(0xB1));
             });
         }
