@@ -27,7 +27,7 @@ namespace LaserGasTestApplication.Tests
             public StandIn(string link)
             {
                 Link = link;
-                string dir = AppDomain.CurrentDomain.BaseDirectory;
+                string dir = Path.GetDirectoryName(typeof(StandIn).Assembly.Location);
                 string records = Path.GetFullPath(Path.Combine(dir, "../../../../../stubs/records.txt"));
                 _process = new Process { StartInfo = new ProcessStartInfo("mono",
                     "\"" + Path.Combine(dir, "DeviceStandIn.exe") + "\" " + link + " \"" + records + "\"")
