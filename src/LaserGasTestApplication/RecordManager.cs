@@ -33,6 +33,7 @@ namespace LaserGasTestApplication
 		private static StreamWriter _stringWriter;
 		private static FileStream _fileStream;
 		private static bool _isRecExporting = false;
+		internal static bool IsRecExporting { get { return _isRecExporting; } }
 		private static int _fragCount;
 		private static int _count;
 		private static int _units;
@@ -159,12 +160,12 @@ namespace LaserGasTestApplication
 					// In later fragments, values start at payload byte 2.
 					float val = BitConverter.ToSingle(fragment, 0 + 2 + 4 * i);
 					// Numbering continues after the 61 values of the first fragment.
-					str = (i + 61 + 64 * (fragNumber - 2)).ToString() +
+					str = (i + 61 + 64 * (fragNumber - 2)).ToString(defaultCI) +
 						"; " +
-						val.ToString();
+						val.ToString(defaultCI);
 					_stringWriter.WriteLine(str);
 				}
-				if (fragNumber <= _fragCount)
+				if (fragNumber <= _fragCount - 1)
 					_uart.SendCommand(0xc4, new byte[] { 0x01, 0x00, (byte)recNumber, (byte)fragNumber });
 				if (FragmentRecieved != null)
 					FragmentRecieved(new object(), new FragmentRecievedEventArgs(_fragCount, fragNumber));
@@ -299,7 +300,13 @@ namespace LaserGasTestApplication
 					_isRecExporting = false;
 					_stringWriter.Close();
 				}
-				catch { }
+				catch (Exception ex)
+				{
+					_isRecExporting = false;
+					if (_fileStream != null)
+						_fileStream.Close();
+					MessageBox.Show(ex.Message, "Error");
+				}
 			}
 		}
 		private static void tblRecordTable_CellClick(object sender, DataGridViewCellEventArgs e)
@@ -327,9 +334,9 @@ namespace LaserGasTestApplication
 			{
 				for (int rec = 0; rec < 16; rec++)
 				{
-					// Requires every preview slot to be filled. A nonzero byte at index 2 or 3
-					// means a nonzero count.
-					if (_preview[rec][1] == 0xda && _preview[rec][2] + _preview[rec][3] > 0)
+					// Records whose preview has not arrived are skipped. A nonzero byte at index 2
+					// or 3 means a nonzero count.
+					if (_preview[rec] != null && _preview[rec][1] == 0xda && _preview[rec][2] + _preview[rec][3] > 0)
 					{
 						try
 						{
@@ -351,7 +358,14 @@ namespace LaserGasTestApplication
 								break;
 							}
 						}
-						catch { }
+						catch (Exception ex)
+						{
+							_isRecExporting = false;
+							if (_fileStream != null)
+								_fileStream.Close();
+							MessageBox.Show(ex.Message, "Error");
+							break;
+						}
 					}
 				}
 			}

@@ -19,13 +19,18 @@ namespace LaserGasTestApplication
 		private void RecordManager_FragmentRecieved(object sender, FragmentRecievedEventArgs e)
 		{
 			// Invoke needs a window handle, and fragment events can arrive before ShowDialog has
-			// created it, so this waits for the handle.
+			// created it, so this waits for the handle while the export runs. The handle is
+			// destroyed when the dialog closes, so a late fragment is dropped.
 			while (!this.IsHandleCreated)
+			{
+				if (!RecordManager.IsRecExporting)
+					return;
 				Thread.Sleep(1);
+			}
 			progressBar.Invoke(new Action(() =>
 				{
 					if (e.FragCount > 1)
-						progressBar.Maximum = e.FragCount - 2;
+						progressBar.Maximum = e.FragCount;
 					progressBar.Increment(1);
 					// The dialog closes with OK only when the last fragment arrives.
 					if (e.FragNumber == e.FragCount)

@@ -153,9 +153,9 @@ namespace ST
 
             public void SendCommand(byte cmd, UInt16 dataByteCount, byte[] data)
             {
-                // Locks on this instance while receive processing locks on locker, so the two are
-                // not mutually excluded.
-                lock (this)
+                // Locks on locker, as receive processing does, so a frame and an acknowledgement
+                // never interleave on the port.
+                lock (locker)
                 {
                     uint msgLength = (uint)(dataByteCount + 5);
                     byte[] command = new byte[msgLength]; 
@@ -281,21 +281,24 @@ namespace ST
             /// </summary>
             private void SendTimerCallBack(object sender, EventArgs e)
             {
-                if (_sendTimeout > 0)
+                lock (locker)
                 {
-                    --_sendTimeout;
-                    if (_sendTimeout == 0)
+                    if (_sendTimeout > 0)
                     {
-                        _waitFor = WaitFor.Cd;
-                        _crc = 0;
-                        _cmdCounter = 0;
-                        if (_isDeviceFound)
+                        --_sendTimeout;
+                        if (_sendTimeout == 0)
                         {
-                            _isDeviceFound = false;
-                            Status = false;
+                            _waitFor = WaitFor.Cd;
+                            _crc = 0;
+                            _cmdCounter = 0;
+                            if (_isDeviceFound)
+                            {
+                                _isDeviceFound = false;
+                                Status = false;
+                            }
+                            else
+                                _status = false;
                         }
-                        else
-                            _status = false;
                     }
                 }
             }
@@ -330,7 +333,10 @@ namespace ST
                         else
                             Thread.Sleep(1);
                     }
-                    catch { }
+                    catch
+                    {
+                        Thread.Sleep(1);
+                    }
                 }
             }
 

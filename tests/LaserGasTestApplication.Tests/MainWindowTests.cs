@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -14,14 +15,14 @@ namespace LaserGasTestApplication.Tests
     /// </summary>
     public class MainWindowTests
     {
-        // Record 1: COMPENSATED in g/year, 2 values; record 4: MONITOR in ppb, 70 values (two
-        // fragments); record 10: ABSOLUTE in ppm.
+        // Record 1: COMPENSATED in g/year, 2 values; record 4: MONITOR in ppb, 70 values 0.5 apart
+        // (two fragments); record 10: ABSOLUTE in ppm.
         static Dictionary<int, byte[]> Records()
         {
             return new Dictionary<int, byte[]>
             {
                 { 0, FakeUart.Record(1, 2, 100, 150, 200) },
-                { 3, FakeUart.Record(2, 0, 0, Enumerable.Range(1, 70).Select(v => (float)v).ToArray()) },
+                { 3, FakeUart.Record(2, 0, 0, Enumerable.Range(1, 70).Select(v => v / 2f).ToArray()) },
                 { 9, FakeUart.Record(0, 1, 0, 2500) },
             };
         }
@@ -86,16 +87,19 @@ namespace LaserGasTestApplication.Tests
         {
             Ui.Run(() =>
             {
+                // The link's threads start with a decimal comma; the file keeps the point.
+                CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
                 FakeUart uart = new FakeUart();
                 frmMain form = ReadRecords(uart);
                 string file = Path.Combine(TempDir(), "rec4.csv");
                 Ui.WhenDialog("Save", d => Ui.Find<ComboBox>(d, c => c.GetType() == typeof(ComboBox) && c.Text == "").Text = file);
                 ClickCell(form, 3, 15);
+                CultureInfo.DefaultThreadCurrentCulture = null;
 
                 string[] lines = File.ReadAllLines(file);
                 Assert.Equal(new[] { "RecordCell:; 4", "Data volume:; 70", "Mode:; MONITOR", "Ref level:; 0" }, lines.Take(4));
                 // 61 values in the first fragment, then 9 in the last, numbered on.
-                Assert.Equal(Enumerable.Range(0, 70).Select(i => i + "; " + (i + 1)), lines.Skip(4));
+                Assert.Equal(Enumerable.Range(0, 70).Select(i => i + "; " + ((i + 1) / 2f).ToString(CultureInfo.InvariantCulture)), lines.Skip(4));
                 Assert.Equal(new[] { 0, 1 }, uart.Sent(0xC4).Where(d => d[0] == 1).Select(d => (int)d[3]).Take(2));
             });
         }
@@ -105,16 +109,24 @@ namespace LaserGasTestApplication.Tests
         {
             Ui.Run(() =>
             {
-                frmMain form = ReadRecords(new FakeUart());
                 string dir = TempDir();
-                Ui.WhenDialog("OK", d =>
+                Action<frmMain> exportAll = form =>
                 {
-                    TreeView tree = Ui.Find<TreeView>(d, c => true);
-                    FolderBrowserDialog fbd = (FolderBrowserDialog)tree.GetType()
-                        .GetField("parentDialog", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tree);
-                    fbd.SelectedPath = dir;
-                });
-                Ui.Find<Button>(form, "btnExportAll").PerformClick();
+                    Ui.WhenDialog("OK", d =>
+                    {
+                        TreeView tree = Ui.Find<TreeView>(d, c => true);
+                        FolderBrowserDialog fbd = (FolderBrowserDialog)tree.GetType()
+                            .GetField("parentDialog", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tree);
+                        fbd.SelectedPath = dir;
+                    });
+                    Ui.Find<Button>(form, "btnExportAll").PerformClick();
+                };
+                // As at the program's start, before Read records: no preview, so no file.
+                typeof(RecordManager).GetField("_preview", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, new byte[16][]);
+                exportAll(Ui.Open(new FakeUart()));
+                Assert.Empty(Directory.GetFiles(dir));
+
+                exportAll(ReadRecords(new FakeUart()));
 
                 Assert.Equal(new[] { "rec1.csv", "rec10.csv", "rec4.csv" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
                 Assert.Equal(74, File.ReadAllLines(Path.Combine(dir, "rec4.csv")).Length);
