@@ -23,7 +23,7 @@ namespace LaserGasTestApplication
 		private static string[] ModeString = new string[] { "ABSOLUTE", "COMPENSATED", "MONITOR" };
 		private static string[] UnitsString = new string[] { "ppb", "ppm", "g/year", "g/mon", "g/week", "g/day" };
 		private static DataGridView _tbl;
-		private static Protocol _uart;
+		private static Protocol _protocol;
 		/// <summary>
 		/// Holds one preview per record, indexed by the record byte. A slot stays null until that
 		/// record's preview arrives.
@@ -43,9 +43,9 @@ namespace LaserGasTestApplication
 		/// </summary>
 		private static frmRecordExportProgress dialog = new frmRecordExportProgress();
 
-		public RecordManager(DataGridView tbl, Protocol uart)
+		public RecordManager(DataGridView tbl, Protocol protocol)
 		{
-			_uart = uart;
+			_protocol = protocol;
 			_tbl = tbl;
 			for (int row = 0; row < 32; row++)
 			{
@@ -143,7 +143,7 @@ namespace LaserGasTestApplication
 					_stringWriter.WriteLine(str);
 				}
 				if (fragNumber <= _fragCount - 1)		//Another fragments expected
-					_uart.SendCommand(0xc4, new byte[] { 0x01, 0x00, (byte)recNumber, (byte)fragNumber });
+					_protocol.SendCommand(0xc4, new byte[] { 0x01, 0x00, (byte)recNumber, (byte)fragNumber });
 				if (FragmentRecieved != null)
 					FragmentRecieved(new object(), new FragmentRecievedEventArgs(_fragCount, fragNumber));
 			}
@@ -166,7 +166,7 @@ namespace LaserGasTestApplication
 					_stringWriter.WriteLine(str);
 				}
 				if (fragNumber <= _fragCount - 1)
-					_uart.SendCommand(0xc4, new byte[] { 0x01, 0x00, (byte)recNumber, (byte)fragNumber });
+					_protocol.SendCommand(0xc4, new byte[] { 0x01, 0x00, (byte)recNumber, (byte)fragNumber });
 				if (FragmentRecieved != null)
 					FragmentRecieved(new object(), new FragmentRecievedEventArgs(_fragCount, fragNumber));
 			}
@@ -249,7 +249,7 @@ namespace LaserGasTestApplication
 		{
 			// The erase command takes a 1-based record number, while export requests use the
 			// 0-based index.
-			_uart.SendCommand(0xc4, new byte[] { 0x07, (byte)(rec + 1) });
+			_protocol.SendCommand(0xc4, new byte[] { 0x07, (byte)(rec + 1) });
 			byte r = (byte)(rec < 8 ? rec : rec - 8);
 			byte coffset = (byte)(rec < 8 ? 1 : 17);
 			_tbl[r, coffset + 1].Value = "empty";
@@ -265,7 +265,7 @@ namespace LaserGasTestApplication
 			if (MessageBox.Show("Are you sure, you want to erase all records?", "Warning!", MessageBoxButtons.OKCancel) == DialogResult.OK)
 			{
 				// The grid is cleared at once, without waiting for any reply from the device.
-				_uart.SendCommand(0xc4, new byte[] { 0x08 });
+				_protocol.SendCommand(0xc4, new byte[] { 0x08 });
 				for (int rec = 0; rec < 16; rec++)
 				{
 					int r = rec < 8 ? rec : rec - 8;
@@ -295,7 +295,7 @@ namespace LaserGasTestApplication
 					// dropped. ShowDialog blocks until the last fragment closes the dialog or the
 					// user presses Cancel.
 					_isRecExporting = true;
-					_uart.SendCommand(0xc4, new byte[] { 0x01, 0x00, (byte)rec, 0x00 });
+					_protocol.SendCommand(0xc4, new byte[] { 0x01, 0x00, (byte)rec, 0x00 });
 					dialog.ShowDialog();
 					_isRecExporting = false;
 					_stringWriter.Close();
@@ -344,7 +344,7 @@ namespace LaserGasTestApplication
 							_stringWriter = new StreamWriter(_fileStream);
 							dialog.Text = "Exporting record " + (rec + 1) + "...";
 							_isRecExporting = true;
-							_uart.SendCommand(0xc4, new byte[] { 0x01, 0x00, (byte)rec, 0x00 });
+							_protocol.SendCommand(0xc4, new byte[] { 0x01, 0x00, (byte)rec, 0x00 });
 							if (dialog.ShowDialog() != DialogResult.Cancel)
 							{
 								_isRecExporting = false;
@@ -378,10 +378,10 @@ namespace LaserGasTestApplication
 	{
 		public int FragCount { get; private set; }
 		public int FragNumber { get; private set; }
-		public FragmentRecievedEventArgs(int c, int n)
+		public FragmentRecievedEventArgs(int fragCount, int fragNumber)
 		{
-			this.FragCount = c;
-			this.FragNumber = n;
+			this.FragCount = fragCount;
+			this.FragNumber = fragNumber;
 		}
 	}
 }
