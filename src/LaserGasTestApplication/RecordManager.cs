@@ -202,46 +202,45 @@ namespace LaserGasTestApplication
 							measurements[meas] = UnitConverter.Convert(measurements[meas] - reference, "ppb", UnitsString[units]);
 						}
 					}
-					// DataGridView indexes cells as [column, row], so r is the column and coffset
-					// is the first row.
-					int r = rec < 8 ? rec : rec - 8;
-					int coffset = rec < 8 ? 1 : 17;
-					_tbl[r, coffset].Value = "Record #" + (rec + 1);
-					_tbl[r, coffset].Style.Alignment = DataGridViewContentAlignment.MiddleCenter;
-					_tbl[r, coffset + 1].Value = isEmpty || count == 0 ? "empty": "";
+					// DataGridView indexes cells as [column, row].
+					int column = rec < 8 ? rec : rec - 8;
+					int firstRow = rec < 8 ? 1 : 17;
+					_tbl[column, firstRow].Value = "Record #" + (rec + 1);
+					_tbl[column, firstRow].Style.Alignment = DataGridViewContentAlignment.MiddleCenter;
+					_tbl[column, firstRow + 1].Value = isEmpty || count == 0 ? "empty": "";
 					if ((!isEmpty) && (count > 0))
 					{
-						_tbl[r, coffset + 2].Value = "Count: " + count;
-						_tbl[r, coffset + 3].Value = "Mode " + ModeString[mode];
+						_tbl[column, firstRow + 2].Value = "Count: " + count;
+						_tbl[column, firstRow + 3].Value = "Mode " + ModeString[mode];
 						// Mode 1 is COMPENSATED, and only that mode shows the reference.
 						if (mode == 1)
-							_tbl[r, coffset + 5].Value = "Ref[ppb]: " + reference;
+							_tbl[column, firstRow + 5].Value = "Ref[ppb]: " + reference;
 						else
-							_tbl[r, coffset + 5].Value = "";
+							_tbl[column, firstRow + 5].Value = "";
 						for (int cell = 0; cell < 5; cell++)
 						{
 							if (cell < count)
-								_tbl[r, coffset + 6 + cell].Value = measurements[cell];
+								_tbl[column, firstRow + 6 + cell].Value = measurements[cell];
 							else
-								_tbl[r, coffset + 6 + cell].Value = "";
+								_tbl[column, firstRow + 6 + cell].Value = "";
 						}
 						if (count > 5)
-							_tbl[r, coffset + 11].Value = "...";
+							_tbl[column, firstRow + 11].Value = "...";
 						else
-							_tbl[r, coffset + 11].Value = "";
+							_tbl[column, firstRow + 11].Value = "";
 						// These become button cells. CellClick dispatches on the "Erase" and
 						// "Export to File" text, so erasing turns them back into text cells.
-						_tbl[r, coffset + 14] = new DataGridViewButtonCell();
-						_tbl[r, coffset + 14].Style.Alignment = DataGridViewContentAlignment.MiddleCenter;
-						_tbl[r, coffset + 14].Value = "Export to File";
-						_tbl[r, coffset + 13] = new DataGridViewButtonCell();
-						_tbl[r, coffset + 13].Style.Alignment = DataGridViewContentAlignment.MiddleCenter;
-						_tbl[r, coffset + 13].Value = "Erase";
+						_tbl[column, firstRow + 14] = new DataGridViewButtonCell();
+						_tbl[column, firstRow + 14].Style.Alignment = DataGridViewContentAlignment.MiddleCenter;
+						_tbl[column, firstRow + 14].Value = "Export to File";
+						_tbl[column, firstRow + 13] = new DataGridViewButtonCell();
+						_tbl[column, firstRow + 13].Style.Alignment = DataGridViewContentAlignment.MiddleCenter;
+						_tbl[column, firstRow + 13].Value = "Erase";
 					}
 					else
 					{
 						for (int row = 2; row < 15; row++)
-							_tbl[r, coffset + row].Value = "";
+							_tbl[column, firstRow + row].Value = "";
 					}
 				}));
 		}
@@ -250,14 +249,14 @@ namespace LaserGasTestApplication
 			// The erase command takes a 1-based record number, while export requests use the
 			// 0-based index.
 			_protocol.SendCommand(0xc4, new byte[] { 0x07, (byte)(rec + 1) });
-			byte r = (byte)(rec < 8 ? rec : rec - 8);
-			byte coffset = (byte)(rec < 8 ? 1 : 17);
-			_tbl[r, coffset + 1].Value = "empty";
+			int column = rec < 8 ? rec : rec - 8;
+			int firstRow = rec < 8 ? 1 : 17;
+			_tbl[column, firstRow + 1].Value = "empty";
 			for (int row = 2; row < 15; row++)
 			{
-				_tbl[r, coffset + row].Value = "";
+				_tbl[column, firstRow + row].Value = "";
 				if ((row == 13) || (row == 14))
-					_tbl[r, coffset + row] = new DataGridViewTextBoxCell();
+					_tbl[column, firstRow + row] = new DataGridViewTextBoxCell();
 			}
 		}
 		public static void EraseAll()
@@ -268,14 +267,14 @@ namespace LaserGasTestApplication
 				_protocol.SendCommand(0xc4, new byte[] { 0x08 });
 				for (int rec = 0; rec < 16; rec++)
 				{
-					int r = rec < 8 ? rec : rec - 8;
-					int coffset = rec < 8 ? 1 : 17;
-					_tbl[r, coffset + 1].Value = "empty";
+					int column = rec < 8 ? rec : rec - 8;
+					int firstRow = rec < 8 ? 1 : 17;
+					_tbl[column, firstRow + 1].Value = "empty";
 					for (int row = 2; row < 15; row++)
 					{
-						_tbl[r, coffset + row].Value = "";
+						_tbl[column, firstRow + row].Value = "";
 						if ((row == 13) || (row == 14))
-							_tbl[r, coffset + row] = new DataGridViewTextBoxCell();
+							_tbl[column, firstRow + row] = new DataGridViewTextBoxCell();
 					}
 				}
 			}
