@@ -58,7 +58,7 @@ namespace LaserGasTestApplication
 					if ((row == 0) || (row == 16))
 						cells[cell].Style.BackColor = Color.Black;
 					if ((row == 1) || (row == 17))
-						cells[cell].Style.Font = new System.Drawing.Font(tbl.Font, FontStyle.Bold);
+						cells[cell].Style.Font = new Font(tbl.Font, FontStyle.Bold);
 					if ((row == 14) || (row == 15) || (row == 30) || (row == 31))
 						tblRow.Height = 20;
 					else
@@ -84,17 +84,16 @@ namespace LaserGasTestApplication
 				case 0x0:		//Preview received
 					if (cmd[1] != 0x01)
 						return;
-					byte[] ncmd = (byte[])cmd.Clone();
-					List<byte> tcmd = ncmd.ToList();
+					List<byte> tcmd = cmd.ToList();
 					tcmd.RemoveRange(0, 2);
-					ncmd = tcmd.ToArray();
+					byte[] ncmd = tcmd.ToArray();
 					CreatePreview(ncmd[0], ncmd);
 					DrawPreview(ncmd[0]);
 					break;
 				case 0x01:		//Record fragment received
 					if (cmd[1] != 0x01)
 						return;
-					List<byte> cmdf = ((byte[])cmd.Clone()).ToList();
+					List<byte> cmdf = cmd.ToList();
 					cmdf.RemoveRange(0, 2);
 					ProcessFrag(cmdf.ToArray());
 					break;
@@ -117,8 +116,7 @@ namespace LaserGasTestApplication
 				// its header. Example: 100 values gives ceil(103/64) = 2 fragments, holding 61 +
 				// 39 values.
 				_fragCount = (int)Math.Ceiling((3 + _count) / 64.0);
-				string str = "";
-				str = "RecordCell:; " + (recNumber + 1).ToString(defaultCI);
+				string str = "RecordCell:; " + (recNumber + 1).ToString(defaultCI);
 				_stringWriter.WriteLine(str);
 				str = "Data volume:; " + _count.ToString(defaultCI);
 				_stringWriter.WriteLine(str);
@@ -149,7 +147,7 @@ namespace LaserGasTestApplication
 			}
 			else	//Not first measurement fragment
 			{
-				string str = "";
+				string str;
 				int count;
 				if (fragNumber == _fragCount)
 					count = 64 - (64 * _fragCount - _count - 3);
@@ -158,7 +156,7 @@ namespace LaserGasTestApplication
 				for (int i = 0; i < count; i++)
 				{
 					// In later fragments, values start at payload byte 2.
-					float val = BitConverter.ToSingle(fragment, 0 + 2 + 4 * i);
+					float val = BitConverter.ToSingle(fragment, 2 + 4 * i);
 					// Numbering continues after the 61 values of the first fragment.
 					str = (i + 61 + 64 * (fragNumber - 2)).ToString(defaultCI) +
 						"; " +
@@ -189,11 +187,9 @@ namespace LaserGasTestApplication
 					float[] measurements = new float[5];
 					if ((!isEmpty) && (count > 0))
 					{
-						count = BitConverter.ToUInt16(_preview[rec], 2);
 						mode = _preview[rec][4];
 						units = _preview[rec][5];
 						reference = BitConverter.ToSingle(_preview[rec], 6);
-						measurements = new float[5];
 						for (int meas = 0; meas < 5; meas++)
 						{
 							// Preview values are stored in ppb. They are shown relative to the
