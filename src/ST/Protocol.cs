@@ -213,12 +213,12 @@ namespace ST
             _cmdCounter++;
             // The checksum byte itself is added here too, so the Crc state subtracts it before
             // comparing.
-            _crc += (byte)b;
+            _crc += b;
 
             switch (_waitFor)
             {
                 case WaitFor.Cd:
-                    if (b == (byte)205)
+                    if (b == 205)
                     {
                         _waitFor = WaitFor.CommandCode;
                         return;
@@ -259,16 +259,16 @@ namespace ST
                     return;
 
                 case WaitFor.Crc:
-                    _crc -= (byte)b;
+                    _crc -= b;
                     // Example: 0xCD, 0x10, 0x01, 0x00, 0x05 sums to 0xE3, so the checksum byte
                     // must be 0xE3.
                     if (_crc == b)
                     {
                         // The parameters are everything between the 4 header bytes and the final
                         // checksum byte.
-                        byte[] m = new byte[(UInt16)(_cmd.Count - 5)];
-                        Array.Copy((Array)_cmd.ToArray(), 4, m, 0, _cmd.Count - 5);
-                        Message Message = new Message(_cmd[1], //code 
+                        byte[] m = new byte[_cmd.Count - 5];
+                        Array.Copy(_cmd.ToArray(), 4, m, 0, _cmd.Count - 5);
+                        Message message = new Message(_cmd[1], //code 
                                                       m //msg params
                                                      );
                         _waitFor = WaitFor.Cd;
@@ -276,20 +276,18 @@ namespace ST
                         _cmd.Clear();
                         // The device's own check request is echoed back at once and never reaches
                         // MessageRecieved.
-                        if (Message.Code == _clientCheckCmd && Message.Params.Length > 0 && Message.Params[0] == _clientCheckParam)
+                        if (message.Code == _clientCheckCmd && message.Params.Length > 0 && message.Params[0] == _clientCheckParam)
                         {
-                            SendCommand(Message.Code, Message.Params[0]);
+                            SendCommand(message.Code, message.Params[0]);
                             return;
                         }
-                        else if (Message.Code == _checkCmd && Message.Params.Length > 0 && Message.Params[0] == _checkParam)
+                        else if (message.Code == _checkCmd && message.Params.Length > 0 && message.Params[0] == _checkParam)
                         {
                             _checkCmdAnswered = true;
                             return;
                         }
                         else if (MessageRecieved != null)
-                            MessageRecieved(null, new MessageRecievedEventArgs(
-                                new Message(Message.Code, Message.Params)
-                                ));
+                            MessageRecieved(null, new MessageRecievedEventArgs(message));
                         return;
                     }
                     break;

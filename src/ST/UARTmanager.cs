@@ -210,7 +210,7 @@ namespace ST
                 lock (locker)
                 {
                     _cmd[_cmdCounter++] = b;
-                    _crc += (byte)b;
+                    _crc += b;
                     // Once found, any incoming byte counts as a reply and stops the timeout.
                     if (_isDeviceFound)
                         _sendTimeout = 0;
@@ -260,7 +260,7 @@ namespace ST
                             return;
 
                         case WaitFor.Crc:
-                            _crc -= (byte)b;
+                            _crc -= b;
                             if (_crc == b)
                             {
                                 SendOK();
