@@ -179,12 +179,12 @@ namespace ST
                     }
                     catch
                     { }
-                    // Arms the reply wait only if none is running: 5 ticks (about 1 s) while
-                    // searching, 15 (about 3 s) once found.
+                    // Arms the reply wait only if none is running: SendTimeout ticks (5, about 1 s)
+                    // while searching, 15 (about 3 s) once found.
                     if (_sendTimeout == 0)
                     {
                         if (!_isDeviceFound)
-                            _sendTimeout = 5;
+                            _sendTimeout = SendTimeout;
                         else
                             _sendTimeout = 15;
                     }
@@ -367,12 +367,12 @@ namespace ST
                     { }
                 }
                 PortName = "COM";
-                foreach (string ports in System.IO.Ports.SerialPort.GetPortNames().Reverse().ToArray())
+                foreach (string name in System.IO.Ports.SerialPort.GetPortNames().Reverse().ToArray())
                 {
                     try
                     {
                         _port.Close();
-                        _port.PortName = ports;
+                        _port.PortName = name;
                         _port.Open();
                         _status = true;
                         SendCommand(CheckCmd, 0, null);
@@ -380,7 +380,7 @@ namespace ST
                             Thread.Sleep(1);
                         if (_status)
                         {
-                            PortName = ports;
+                            PortName = name;
                             
                             _status = false;
                             Status = true;
